@@ -200,19 +200,9 @@ internal sealed class EditorForm : Form
     protected override void OnShown(EventArgs e)
     {
         base.OnShown(e);
-        CaptureSession.Dbg($"editor shown: dpi={DeviceDpi} bounds={Bounds} dark={Theme.IsDark}");
+        CaptureSession.Dbg($"editor shown: dpi={this.DeviceDpi} bounds={Bounds} dark={Theme.IsDark}");
     }
 
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
-    {
-        base.OnDpiChanged(e);
-        _header.Height = (int)(58 * S);
-        // The dot tile's size depends on the scale, so it is rebuilt at the new DPI.
-        _dotBrush?.Dispose();
-        _dotBrush = null;
-        _header.Relayout();
-        _view.Relayout();
-    }
 
     protected override void Dispose(bool disposing)
     {
@@ -1351,7 +1341,7 @@ internal sealed class EditorForm : Form
     /// </summary>
     private int NextStep() => _annots.OfType<StepAnnot>().Select(s => s.Number).DefaultIfEmpty(0).Max() + 1;
 
-    internal void PointerDown(PointF p, MouseButtons button, Keys mods, int clicks)
+    internal void PointerDown(PointF p, MouseButtons button, Keys mods = Keys.None, int clicks = 1)
     {
         // Checked before CommitText clears it. A Text-tool click made while a box is open only
         // commits that box and does not open a new one.
@@ -1464,7 +1454,7 @@ internal sealed class EditorForm : Form
         return new PointF(a.X + Math.Sign(dx == 0 ? 1 : dx) * d, a.Y + Math.Sign(dy == 0 ? 1 : dy) * d);
     }
 
-    internal void PointerMove(PointF p, Keys mods)
+    internal void PointerMove(PointF p, Keys mods = Keys.None)
     {
         bool shift = (mods & Keys.Shift) != 0;
         switch (_drag)
@@ -1523,7 +1513,7 @@ internal sealed class EditorForm : Form
         if (_view.Hot == null && _view.Cursor != c) _view.Cursor = c;
     }
 
-    internal void PointerUp(PointF p, Keys mods)
+    internal void PointerUp(PointF p, Keys mods = Keys.None)
     {
         switch (_drag)
         {

@@ -8,6 +8,9 @@ internal sealed record HotkeySpec(uint Mods, Keys Key)
 	/// <summary>
 	/// Mods uses the bits 0x1 Alt, 0x2 Ctrl, 0x4 Shift and 0x8 Win, as Parts reads them.
 	/// </summary>
+	public const uint MOD_ALT = 0x1;
+	public const uint MOD_CONTROL = 0x2;
+	public const uint MOD_SHIFT = 0x4;
 	public const uint MOD_WIN = 0x8;
 
 	/// <summary>["Ctrl", "Shift", "A"] — for the little key-cap boxes.</summary>

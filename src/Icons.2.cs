@@ -2,7 +2,7 @@ namespace SnapMark;
 
 internal enum CaptureMode
 {
-    Edit, Clipboard, Record,
+    Editor, Clipboard, Record,
 }
 
 /// <summary>

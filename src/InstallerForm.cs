@@ -77,7 +77,7 @@ internal sealed class InstallerForm : Form
     /// <summary>
     /// DPI scale factor. For example, 144 DPI gives 1.5.
     /// </summary>
-    private float S => DeviceDpi / 96f;
+    private float S => this.DeviceDpi / 96f;
 
     private string PrimaryText => _state switch
     {

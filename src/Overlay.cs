@@ -5,7 +5,7 @@ using System.Windows.Forms;
 namespace SnapMark;
 
 /// <summary>Freeze-frame overlay: captures the whole virtual screen first, then lets the user pick a region.</summary>
-sealed class CaptureSession
+sealed class CaptureSession : IDisposable
 {
     /// <summary>
     /// Only one session runs at a time. Start returns early while this is set, and Close clears it
@@ -200,6 +200,8 @@ sealed class CaptureSession
     }
 
     public void Cancel() => Close();
+
+    public void Dispose() => Close();
 
     void Close()
     {

@@ -84,7 +84,7 @@ sealed class SettingsForm : Form
         Theme.Changed += OnThemeChanged;
     }
 
-    float S => DeviceDpi / 96f;
+    float S => this.DeviceDpi / 96f;
     /// <summary>
     /// Saving is blocked while a recording is open and while any slot has a duplicate, taken or
     /// invalid chord.

@@ -30,6 +30,8 @@ internal sealed class TrayContext : ApplicationContext
     {
         _signal = signal;
         _exitSignal = exitSignal;
+        _settings = AppSettings.Load();
+        _delay = new System.Windows.Forms.Timer();
         // An invisible control on this (UI) thread, used only to marshal hotkey
         // presses and tray clicks back onto the UI thread.
         _invoker = new Control();
@@ -215,7 +217,7 @@ internal sealed class TrayContext : ApplicationContext
         catch { /* logging is best-effort */ }
     }
 
-    public void Capture(int delaySeconds)
+    public void Capture(int delaySeconds = 0)
     {
         // Requests during an active capture are dropped, on both the immediate and the delayed
         // path.
@@ -249,7 +251,7 @@ internal sealed class TrayContext : ApplicationContext
             bool ok = ClipboardImage.TryCopy(bmp, out string details);
             Log(ok ? $"clipboard capture {bmp.Width}x{bmp.Height}" : "clipboard capture failed: " + details);
             QuickToast.ShowFor(bmp, ok, details, OpenEditor);
-        }, toClipboard: true);
+        }, clipboardMode: true);
     }
 
     private void OnDelay(object? sender, EventArgs e)
@@ -314,7 +316,7 @@ internal sealed class TrayContext : ApplicationContext
     {
         using var key = Registry.CurrentUser.CreateSubKey(RunKey); // writable = add/remove
         if (IsStartupEnabled()) key.DeleteValue(RunValue, throwOnMissingValue: false);
-        else key.SetValue(RunValue, "\"" + Environment.ProcessPath + "\"");
+        else key.SetValue(RunValue, "\"" + Application.ExecutablePath + "\"");
     }
 
     protected override void ExitThreadCore()
