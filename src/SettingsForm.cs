@@ -364,6 +364,15 @@ sealed class SettingsForm : Form
         return true;
     }
 
+    /// <summary>Mono's DoEvents dispatches keys without ProcessCmdKey; the key preview still
+    /// sees them, so they take the same way.</summary>
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        var msg = new Message();
+        if (ProcessCmdKey(ref msg, e.KeyData)) e.Handled = true;
+        else base.OnKeyDown(e);
+    }
+
     /// <summary>PrintScreen arrives only as a key-up, so it is taken here.</summary>
     protected override void OnKeyUp(KeyEventArgs e)
     {
