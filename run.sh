@@ -40,8 +40,10 @@ case "${1:-start}" in
     dotnet build tests/SnapMark.Tests.csproj -nologo -v q
     runner=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
     display
-    # A home of its own, so settings, captures and Mono's registry start empty.
-    HOME=$(mktemp -d) mono "$runner" tests/bin/Debug/net48/SnapMark.Tests.dll -parallel none -noshadow
+    # A home of its own, so settings, captures and Mono's registry start empty; Mono's file
+    # dialogs open on its Desktop.
+    home=$(mktemp -d); mkdir "$home/Desktop"
+    HOME=$home timeout 2400 mono "$runner" tests/bin/Debug/net48/SnapMark.Tests.dll -parallel none -noshadow
     ;;
   start)
     dotnet build SnapMark.csproj -nologo -v q

@@ -66,7 +66,7 @@ internal static class Installer
     public static void Install(bool startAtLogin)
     {
         AskRunningCopyToQuit();
-        string from = Path.GetDirectoryName(Path.GetFullPath(Application.ExecutablePath))!;
+        string from = Path.GetDirectoryName(typeof(Installer).Assembly.Location)!;
         string to = InstallDir;
         Directory.CreateDirectory(to);
         // Only the files beside the exe: a self-test root may lie inside this folder.

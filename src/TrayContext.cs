@@ -271,12 +271,13 @@ internal sealed class TrayContext : ApplicationContext
 
     static void EditClipboard()
     {
-        if (!Clipboard.ContainsImage())
+        // Mono reports an image that GetImage can't read back: that counts as none.
+        using var img = Clipboard.ContainsImage() ? Clipboard.GetImage() : null;
+        if (img == null)
         {
             MessageBox.Show("There's no image on the clipboard.", "SnapMark", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
-        using var img = Clipboard.GetImage()!;
         OpenEditor(Gfx.Crop(new Bitmap(img), new Rectangle(0, 0, img.Width, img.Height), System.Drawing.Imaging.PixelFormat.Format32bppArgb));
     }
 

@@ -189,6 +189,16 @@ static void post_hotkey(const Hotkey *h)
 
 static void handle_event(XEvent *ev)
 {
+    /* Without a window manager, a focused window that goes away leaves the focus on None (as
+       Mono sets it), where the server drops every key before a grab can see it: give the focus
+       back to the root, as a window manager would. */
+    if (ev->type == FocusOut || ev->type == FocusIn)
+    {
+        Window focus; int revert;
+        XGetInputFocus(listen_dpy, &focus, &revert);
+        if (focus == None) XSetInputFocus(listen_dpy, PointerRoot, RevertToPointerRoot, CurrentTime);
+        return;
+    }
     if (ev->type != KeyPress && ev->type != KeyRelease) return;
     unsigned state = ev->xkey.state & CHORD_MASKS;
     for (int i = 0; i < MAX_HOTKEYS; i++)
@@ -231,6 +241,8 @@ static int start_listener(void)
     listen_dpy = XOpenDisplay(NULL);
     if (!listen_dpy) return 0;
     post_atom = XInternAtom(listen_dpy, "_SWF_PostMessageAtom", False);
+    /* The root hears of the focus going to None. */
+    XSelectInput(listen_dpy, DefaultRootWindow(listen_dpy), FocusChangeMask);
     Bool supported;
     XkbSetDetectableAutoRepeat(listen_dpy, True, &supported);
     /* Which modifier NumLock is on this server. */

@@ -10,6 +10,7 @@ namespace SnapMark.Tests;
 internal static class Ui
 {
     static readonly BlockingCollection<Action> Work = new();
+    static readonly List<TrayContext> Trays = new();
 
     static Ui()
     {
@@ -29,6 +30,9 @@ internal static class Ui
             catch (Exception e) { error = ExceptionDispatchInfo.Capture(e); }
             finally
             {
+                foreach (var t in Trays) t.ExitThread();
+                Trays.Clear();
+                AppSettings.PathOverride = null;
                 foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
                 Pump(50);
                 done.Set();
@@ -52,6 +56,32 @@ internal static class Ui
     }
 
     public static void Pump(int ms) => Until(() => false, ms);
+
+    /// <summary>A running tray over a settings file of its own (written first when given),
+    /// with the two events a second launch would set; it exits after the test.</summary>
+    public static TrayContext Tray(out EventWaitHandle capture, out EventWaitHandle exit, string? settingsJson = null)
+    {
+        AppSettings.PathOverride = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
+        if (settingsJson != null) File.WriteAllText(AppSettings.PathOverride, settingsJson);
+        capture = new EventWaitHandle(false, EventResetMode.AutoReset);
+        exit = new EventWaitHandle(false, EventResetMode.AutoReset);
+        var tray = new TrayContext(capture, exit);
+        Trays.Add(tray);
+        return tray;
+    }
+
+    /// <summary>A private field's value, for what only the screen shows.</summary>
+    public static T Field<T>(object o, string name) =>
+        (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
+
+    /// <summary>Clicks the tray menu item whose text starts with text, as a user does.</summary>
+    public static ToolStripMenuItem Click(TrayContext tray, string text)
+    {
+        var menu = Field<NotifyIcon>(tray, "_icon").ContextMenuStrip!;
+        var item = menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text.StartsWith(text));
+        item.PerformClick();
+        return item;
+    }
 
     /// <summary>The open window of type T, if any.</summary>
     public static T? Open<T>() where T : Form => Application.OpenForms.OfType<T>().LastOrDefault();
