@@ -203,7 +203,6 @@ internal sealed class EditorForm : Form
         CaptureSession.Dbg($"editor shown: dpi={this.DeviceDpi} bounds={Bounds} dark={Theme.IsDark}");
     }
 
-
     protected override void Dispose(bool disposing)
     {
         if (disposing)
