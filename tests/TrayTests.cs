@@ -10,7 +10,7 @@ public sealed class TrayTests : IDisposable
     static readonly string LogPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SnapMark", "log.txt");
 
     [Fact]
-    public void Start_builds_the_menu_registers_the_defaults_and_reports_a_taken_chord()
+    public void StartBuildsTheMenuRegistersTheDefaultsAndReportsATakenChord()
     {
         Ui.Run(() =>
         {
@@ -36,7 +36,7 @@ public sealed class TrayTests : IDisposable
     }
 
     [Fact]
-    public void A_registered_shortcut_runs_its_action_each_time_it_is_pressed()
+    public void ARegisteredShortcutRunsItsActionEachTimeItIsPressed()
     {
         Ui.Run(() =>
         {
@@ -54,7 +54,7 @@ public sealed class TrayTests : IDisposable
     }
 
     [Fact]
-    public void Capture_highlights_the_window_under_the_pointer_cancels_on_Esc_and_edits_the_dragged_pixels()
+    public void CaptureHighlightsTheWindowUnderThePointerCancelsOnEscAndEditsTheDraggedPixels()
     {
         using var pic = new Bitmap(160, 100);
         for (int y = 0; y < pic.Height; y++)
@@ -91,7 +91,7 @@ public sealed class TrayTests : IDisposable
     }
 
     [Fact]
-    public void Capture_in_3_seconds_opens_the_overlay_after_the_delay()
+    public void CaptureIn3SecondsOpensTheOverlayAfterTheDelay()
     {
         Ui.Run(() =>
         {
@@ -105,7 +105,7 @@ public sealed class TrayTests : IDisposable
     }
 
     [Fact]
-    public void Edit_image_from_clipboard_without_a_readable_image_says_so()
+    public void EditImageFromClipboardWithoutAReadableImageSaysSo()
     {
         Ui.Run(() =>
         {
@@ -125,7 +125,7 @@ public sealed class TrayTests : IDisposable
     }
 
     [Fact]
-    public void Open_image_edits_the_chosen_file_and_refuses_one_that_is_not_an_image()
+    public void OpenImageEditsTheChosenFileAndRefusesOneThatIsNotAnImage()
     {
         string png = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png"), txt = Path.ChangeExtension(png, ".txt");
         using (var b = new Bitmap(30, 20)) { b.SetPixel(4, 5, Color.Red); b.Save(png); }
@@ -154,7 +154,7 @@ public sealed class TrayTests : IDisposable
     }
 
     [Fact]
-    public void Open_captures_folder_creates_it_and_shows_it_in_explorer()
+    public void OpenCapturesFolderCreatesItAndShowsItInExplorer()
     {
         string dir = EditorForm.CapturesFolder, aside = dir + "." + Guid.NewGuid();
         string bin = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), args = Path.Combine(bin, "args");
@@ -183,7 +183,7 @@ public sealed class TrayTests : IDisposable
     }
 
     [Fact]
-    public void Keyboard_shortcuts_saves_and_registers_a_new_chord_and_cancel_keeps_the_old_ones()
+    public void KeyboardShortcutsSavesAndRegistersANewChordAndCancelKeepsTheOldOnes()
     {
         Ui.Run(() =>
         {
@@ -212,7 +212,7 @@ public sealed class TrayTests : IDisposable
     }
 
     [Fact]
-    public void Start_with_Windows_toggles_the_Run_value_and_shows_its_state()
+    public void StartWithWindowsTogglesTheRunValueAndShowsItsState()
     {
         var saved = Run(null, read: true);
         Run(null);
@@ -237,7 +237,7 @@ public sealed class TrayTests : IDisposable
     }
 
     [Fact]
-    public void Exit_removes_the_icon_and_ends_the_thread()
+    public void ExitRemovesTheIconAndEndsTheThread()
     {
         Ui.Run(() =>
         {
@@ -252,7 +252,7 @@ public sealed class TrayTests : IDisposable
     }
 
     [Fact]
-    public void A_second_launch_makes_the_running_copy_capture_or_exit()
+    public void ASecondLaunchMakesTheRunningCopyCaptureOrExit()
     {
         Ui.Run(() =>
         {
@@ -271,7 +271,7 @@ public sealed class TrayTests : IDisposable
     // Two long capture chords make the tip 70 characters; the empty clipboard slot is skipped.
     [InlineData("15:F11,15:F12,,3:F10", "Win+Ctrl+Alt+Shift+F11", null, "Ctrl+Alt+F10", "SnapMark — Win+Ctrl+Alt+Shift+F11 or Win+Ctrl+Alt+Shift+F12 to ")]
     [InlineData(",3:F12,3:F11,", "Ctrl+Alt+F12", "Ctrl+Alt+F11", null, "SnapMark — Ctrl+Alt+F12 to capture")]
-    public void Slots_2_and_3_are_clipboard_and_record_the_rest_capture_and_the_tip_is_cut_to_63(
+    public void Slots2And3AreClipboardAndRecordTheRestCaptureAndTheTipIsCutTo63(
         string slots, string capture, string? clipboard, string? record, string tip)
     {
         var json = "{\"Hotkeys\":[" + string.Join(",", slots.Split(',').Select(s => s == "" ? "null"
