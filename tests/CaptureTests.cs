@@ -56,17 +56,11 @@ public sealed class CaptureTests
     [Fact]
     public void RecordArea_WritesAGifOfTheAreaAndShowsIt()
     {
-        // A fake explorer.exe first on PATH writes down what it is asked to show.
-        string bin = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        string log = Path.Combine(bin, "shown.txt");
-        Directory.CreateDirectory(bin);
-        File.WriteAllText(Path.Combine(bin, "explorer.exe"), $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{log}'\n");
-        Process.Start("chmod", $"+x \"{bin}/explorer.exe\"")!.WaitForExit();
-        string? path = Environment.GetEnvironmentVariable("PATH");
+        var explorer = new Ui.FakeExplorer();
+        string? shown = null;
         var states = new List<bool>();
         Action onState = () => states.Add(Recording.IsActive);
         Recording.StateChanged += onState;
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
         var area = new Rectangle(400, 300, 160, 120);
         var colours = new[] { Color.Red, Color.Lime, Color.Blue, Color.Yellow, Color.Magenta, Color.Cyan };
         try
@@ -82,13 +76,13 @@ public sealed class CaptureTests
 
                 foreach (var c in colours) { board.BackColor = c; Ui.Pump(250); }
                 Ui.Click(tray, "Stop recording");
-                Assert.True(Ui.Until(() => !Recording.IsActive && File.Exists(log) && new FileInfo(log).Length > 0, 15000));
+                Assert.True(Ui.Until(() => !Recording.IsActive, 15000));
+                shown = explorer.Shown();
             });
             Assert.Equal(new[] { true, false }, states);
 
-            string shown = File.ReadAllText(log);
             Assert.StartsWith("/select,", shown);
-            string gif = shown.Substring("/select,".Length).TrimEnd('\n');
+            string gif = shown!.Substring("/select,".Length);
             Assert.Equal(EditorForm.CapturesFolder, Path.GetDirectoryName(gif));
             using var img = Image.FromFile(gif);
             Assert.Equal(area.Size, img.Size);
@@ -106,9 +100,8 @@ public sealed class CaptureTests
         }
         finally
         {
-            Environment.SetEnvironmentVariable("PATH", path);
+            explorer.Dispose();
             Recording.StateChanged -= onState;
-            Directory.Delete(bin, true);
         }
     }
 

@@ -228,12 +228,8 @@ public sealed class EditorTests
     [Fact]
     public void SaveWritesImagesAndTheToastShowsTheFile() => Ui.Run(() =>
     {
-        string fake = Path.Combine(Path.GetTempPath(), "snapmark-explorer-" + Guid.NewGuid()), path = Environment.GetEnvironmentVariable("PATH")!;
         bool hadFolder = Directory.Exists(EditorForm.CapturesFolder);
-        Directory.CreateDirectory(fake);
-        File.WriteAllText(fake + "/explorer.exe", "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/args\"\n");
-        Process.Start("chmod", $"+x {fake}/explorer.exe").WaitForExit();
-        Environment.SetEnvironmentVariable("PATH", fake + ":" + path);
+        var explorer = new Ui.FakeExplorer();
         try
         {
             var ed = Open();
@@ -247,8 +243,7 @@ public sealed class EditorTests
             Ui.Pump(300);   // slid in
             var at = Ui.Field<Control>(ed, "_view").PointToScreen(Center(Ui.Field<RectangleF>(ed, "_toastRect")));
             Xdo($"mousemove {at.X} {at.Y} click 1");
-            Assert.True(Ui.Until(() => File.Exists(fake + "/args")));
-            Assert.Equal($"/select,{png}", File.ReadAllText(fake + "/args").Trim());
+            Assert.Equal($"/select,{png}", explorer.Shown());
 
             ed.Drag(Tool.Box, P(20, 20), P(60, 60));
             ed.Close();   // saves over the capture it saved
@@ -258,7 +253,7 @@ public sealed class EditorTests
 
             var ed2 = Open();
             ed2.AutoSaveOnClose = true;
-            string jpg = fake + "/shot.jpg";
+            string jpg = explorer.Folder + "/shot.jpg";
             Modal(ed2, () => Key(ed2, Keys.Control | Keys.Shift | Keys.S), dlg =>
             {
                 Priv<ComboBox>(dlg, "fileTypeComboBox").SelectedIndex = 1;
@@ -274,8 +269,7 @@ public sealed class EditorTests
         }
         finally
         {
-            Environment.SetEnvironmentVariable("PATH", path);
-            Directory.Delete(fake, true);
+            explorer.Dispose();
             if (!hadFolder && Directory.Exists(EditorForm.CapturesFolder)) Directory.Delete(EditorForm.CapturesFolder, true);
         }
     });

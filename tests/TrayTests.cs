@@ -157,27 +157,20 @@ public sealed class TrayTests : IDisposable
     public void OpenCapturesFolderCreatesItAndShowsItInExplorer()
     {
         string dir = EditorForm.CapturesFolder, aside = dir + "." + Guid.NewGuid();
-        string bin = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), args = Path.Combine(bin, "args");
-        string path = Environment.GetEnvironmentVariable("PATH")!;
-        Directory.CreateDirectory(bin);
-        File.WriteAllText(Path.Combine(bin, "explorer.exe"), $"#!/bin/sh\nprintf '%s' \"$*\" > '{args}'\n");
-        Process.Start("chmod", $"+x \"{Path.Combine(bin, "explorer.exe")}\"")!.WaitForExit();
         if (Directory.Exists(dir)) Directory.Move(dir, aside);
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        var explorer = new Ui.FakeExplorer();
         try
         {
             Ui.Run(() =>
             {
                 Ui.Click(Ui.Tray(out _, out _), "Open captures folder");
                 Assert.True(Directory.Exists(dir));
-                Assert.True(Ui.Until(() => File.Exists(args) && new FileInfo(args).Length > 0));
-                Assert.Equal(dir, File.ReadAllText(args));
+                Assert.Equal(dir, explorer.Shown());
             });
         }
         finally
         {
-            Environment.SetEnvironmentVariable("PATH", path);
-            Directory.Delete(bin, true);
+            explorer.Dispose();
             if (Directory.Exists(aside)) { if (Directory.Exists(dir)) Directory.Delete(dir, true); Directory.Move(aside, dir); }
         }
     }

@@ -83,6 +83,34 @@ internal static class Ui
         return item;
     }
 
+    /// <summary>An explorer.exe first on PATH that writes down what it is asked to show; PATH comes
+    /// back on Dispose.</summary>
+    public sealed class FakeExplorer : IDisposable
+    {
+        readonly string? _path = Environment.GetEnvironmentVariable("PATH");
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        string Args => Path.Combine(Folder, "args");
+
+        public FakeExplorer()
+        {
+            Directory.CreateDirectory(Folder);
+            string exe = Path.Combine(Folder, "explorer.exe");
+            // One argument a line, so a path split into several shows.
+            File.WriteAllText(exe, $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{Args}'\n");
+            Process.Start("chmod", $"+x \"{exe}\"")!.WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", Folder + ":" + _path);
+        }
+
+        /// <summary>The arguments of the call, a line each, once it has come; null when none came.</summary>
+        public string? Shown(int ms = 5000) => Until(() => File.Exists(Args) && new FileInfo(Args).Length > 0, ms) ? File.ReadAllText(Args).TrimEnd('\n') : null;
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("PATH", _path);
+            Directory.Delete(Folder, true);
+        }
+    }
+
     /// <summary>The open window of type T, if any.</summary>
     public static T? Open<T>() where T : Form => Application.OpenForms.OfType<T>().LastOrDefault();
 
