@@ -185,6 +185,7 @@ namespace SnapMark
                     gb.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.Half;
                     gb.DrawImage(small, new Rectangle(0, 0, sw * block, sh * block), 0, 0, sw, sh, GraphicsUnit.Pixel);
                 }
+                _cache?.Dispose();
                 _cache = cache;
                 _cacheRect = r;
                 _cacheBlock = block;

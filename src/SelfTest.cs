@@ -494,7 +494,8 @@ internal static class SelfTest
                     // The box moves 9 px per tick and wraps, so its left edge stays within
                     // 20..399. With its 80 px width it ends by 479, inside the 480 px form.
                     e.Graphics.FillRectangle(fill, 20 + (tick * 9) % 380, 120, 80, 60);
-                    e.Graphics.DrawString($"frame {tick}", new Font("Segoe UI", 20), Brushes.Black, 20, 20);
+                    using var font = new Font("Segoe UI", 20);
+                    e.Graphics.DrawString($"frame {tick}", font, Brushes.Black, 20, 20);
                 };
 
                 // A window that must NOT appear in the output: a magenta rectangle
@@ -534,8 +535,10 @@ internal static class SelfTest
                     excluded.Close();
                     target.Close();
 
-                    log.AppendLine($"recorder: {recorder.FramesCaptured} frames captured at {recorder.Fps} fps, {new FileInfo(out1).Length / 1024} KB, error: {recorder.Error?.Message ?? "none"}");
+                    log.AppendLine($"recorder: {recorder.FramesCaptured} frames captured at {recorder.Fps} fps, {(File.Exists(out1) ? new FileInfo(out1).Length / 1024 : 0)} KB, error: {recorder.Error?.Message ?? "none"}");
                     Check(recorder.Error == null && File.Exists(out1), "recorder wrote a GIF without errors");
+                    // With no file, the check above has logged the failure and the later steps still run.
+                    if (File.Exists(out1))
                     using (var img = Image.FromFile(out1))
                     {
                         var dim = new FrameDimension(img.FrameDimensionsList[0]);

@@ -43,6 +43,11 @@ public sealed class EditorTests
         Assert.Equal(Red, flat.GetPixel(100, 130).ToArgb());   // the box's left edge
         Assert.Equal(Color.White.ToArgb(), flat.GetPixel(150, 130).ToArgb());
         Assert.NotEqual(Enumerable.Range(310, 80).Select(x => plain.GetPixel(x, 50)), Enumerable.Range(310, 80).Select(x => flat.GetPixel(x, 50)));
+
+        var cache = Ui.Field<Bitmap>(a[8], "_cache");
+        a[8].MoveHandle(2, P(380, 80));   // resized: the pixelated cache is rebuilt and the old one freed
+        ed.Flatten().Dispose();
+        Assert.Throws<ArgumentException>(() => cache.Width);
     });
 
     [Fact]
