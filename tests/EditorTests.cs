@@ -519,7 +519,9 @@ public sealed class EditorTests
             timer.Stop();
             Native.SetForegroundWindow(box.Handle);
             Ui.Pump(50);
-            drive(Ui.Field<CommonDialog>(box, "owner"));
+            var dlg = Ui.Field<CommonDialog>(box, "owner");
+            if (dlg is FileDialog file) Ui.StopThumbnails(file);
+            drive(dlg);
         };
         timer.Start();
         open();

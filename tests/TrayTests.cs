@@ -350,6 +350,7 @@ public sealed class TrayTests : IDisposable
             {
                 // Mono's file dialog is a managed form: its editable combo box holds the file name.
                 dialog = modal;
+                Ui.StopThumbnails(Ui.Field<FileDialog>(modal, "owner"));
                 Controls(modal).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
                 Controls(modal).OfType<Button>().First(b => b.Text == "Open").PerformClick();
                 return;

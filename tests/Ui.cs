@@ -114,6 +114,17 @@ internal static class Ui
     /// <summary>The open window of type T, if any.</summary>
     public static T? Open<T>() where T : Form => Application.OpenForms.OfType<T>().LastOrDefault();
 
+    /// <summary>Stops the thread on which Mono's file dialog draws thumbnails, before a click closes
+    /// the dialog: that thread waits on the UI thread while it holds the lock that closing takes, so
+    /// a click at that moment hangs both.</summary>
+    public static void StopThumbnails(FileDialog dialog)
+    {
+        var view = typeof(FileDialog).GetField("mwfFileView", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog)!;
+        var stop = Task.Run(() => view.GetType().GetMethod("StopThumbnailCreation", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(view, null));
+        Until(() => stop.IsCompleted);
+        Pump(200);   // a thumbnail already past the thread's stop check is still drawn
+    }
+
     /// <summary>Closes the next message box that body opens, and returns its text.</summary>
     public static string ModalText(Action body)
     {
