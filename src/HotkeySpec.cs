@@ -23,11 +23,11 @@ internal sealed record HotkeySpec(uint Mods, Keys Key)
 			var p = new List<string>();
 			if ((Mods & MOD_WIN) != 0)
 				p.Add("Win");
-			if ((Mods & 0x2) != 0)
+			if ((Mods & MOD_CONTROL) != 0)
 				p.Add("Ctrl");
-			if ((Mods & 0x1) != 0)
+			if ((Mods & MOD_ALT) != 0)
 				p.Add("Alt");
-			if ((Mods & 0x4) != 0)
+			if ((Mods & MOD_SHIFT) != 0)
 				p.Add("Shift");
 			p.Add(KeyName(Key));
 			return p.ToArray();
@@ -73,7 +73,7 @@ internal sealed record HotkeySpec(uint Mods, Keys Key)
 
 	/// <summary>Pressing a modifier by itself isn't a hotkey yet — wait for the real key.</summary>
 	public static bool IsModifierKey(Keys k) =>
-		(uint)(k - Keys.ShiftKey) <= 2 || (uint)(k - Keys.LWin) <= 1 || (uint)(k - Keys.LShiftKey) <= 5;
+		k is (>= Keys.ShiftKey and <= Keys.Menu) or Keys.LWin or Keys.RWin or (>= Keys.LShiftKey and <= Keys.RMenu);
 
 	/// <summary>Why a hotkey can't be used, or null if it's fine. Without modifiers only the function
 	/// keys, ScrLk, Pause and PrtScn are accepted; Shift alone with a letter, digit, Space or
@@ -91,7 +91,7 @@ internal sealed record HotkeySpec(uint Mods, Keys Key)
 		// set, which keeps Shift+PrtScn allowed.
 		bool letters = spec.Key is (>= Keys.A and <= Keys.Z) or (>= Keys.D0 and <= Keys.D9) or Keys.Space
 			or (>= Keys.OemSemicolon and <= Keys.OemBackslash); // the OEM punctuation range
-		if (spec.Mods == 0x4 && letters)
+		if (spec.Mods == MOD_SHIFT && letters)
 			return "Shift + a letter would block capitals";
 		return null;
 	}
