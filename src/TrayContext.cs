@@ -156,8 +156,8 @@ internal sealed class TrayContext : ApplicationContext
             // Register returns 0 when the combination is taken, so it goes into the failure
             // balloon.
             if (id == 0) { failed.Add(h.ToString()); continue; }
-            if (i == 2) { _hotkeyActions[id] = CaptureToClipboard; clipboardText = h.ToString(); }
-            else if (i == 3) { _hotkeyActions[id] = Recording.Toggle; recordText = h.ToString(); }
+            if (i == AppSettings.ClipboardSlot) { _hotkeyActions[id] = CaptureToClipboard; clipboardText = h.ToString(); }
+            else if (i == AppSettings.RecordSlot) { _hotkeyActions[id] = Recording.Toggle; recordText = h.ToString(); }
             else { _hotkeyActions[id] = () => Capture(0); captureTexts.Add(h.ToString()); }
         }
         _clipboardItem.ShortcutKeyDisplayString = clipboardText;
