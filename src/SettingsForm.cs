@@ -14,7 +14,7 @@ sealed class SettingsForm : Form
     /// Every per-slot array and the Labels order follow this count. ValidateAll gives slots 2 and 3
     /// their own ready text.
     /// </summary>
-    const int Slots = 4;
+    const int Slots = AppSettings.Slots;
     static readonly Color Warn = Color.FromArgb(245, 165, 36);
     static readonly Color Bad = Color.FromArgb(240, 82, 82);
     static readonly string[] Labels = ["Capture", "Alternate", "Copy to clipboard", "Record screen"];
@@ -170,18 +170,18 @@ sealed class SettingsForm : Form
 
             // The slot being recorded shows the listening hint or the last rejected chord instead
             // of its saved status.
-            var st = _recording == i ? (_recordError is null ? (1, "Listening… Esc cancels, Backspace turns it off") : (3, _recordError)) : _status[i];
-            var col = st.Item1 switch { 1 => _recording == i ? Theme.AccentText : Theme.Good, 2 => Warn, 3 => Bad, _ => Theme.TextFaint };
+            (int kind, string text) st = _recording == i ? (_recordError is null ? (1, "Listening… Esc cancels, Backspace turns it off") : (3, _recordError)) : _status[i];
+            var col = st.kind switch { 1 => _recording == i ? Theme.AccentText : Theme.Good, 2 => Warn, 3 => Bad, _ => Theme.TextFaint };
             float rowY = card.Y + 48 * s, dot = 14 * s;
             float sx = card.X + 20 * s, sw = _fields[i].Bounds.X - sx - 12 * s;
-            if (st.Item1 == 1 && _recording != i)
+            if (st.kind == 1 && _recording != i)
                 Icons.Draw(g, Ico.Check, new RectangleF(sx, rowY - dot / 2, dot, dot), col, 2.6f);
-            else if (st.Item1 is 2 or 3 || _recording == i)
+            else if (st.kind is 2 or 3 || _recording == i)
                 using (var b = new SolidBrush(col)) g.FillEllipse(b, sx + 3 * s, rowY - 4 * s, 8 * s, 8 * s);
             else
                 using (var p = new Pen(col, 1.5f * s)) g.DrawEllipse(p, sx + 3 * s, rowY - 4 * s, 8 * s, 8 * s);
-            using (var b = new SolidBrush(st.Item1 == 0 ? Theme.TextFaint : col))
-                g.DrawString(st.Item2, Theme.Font(12.5f * s), b, new RectangleF(sx + dot + 6 * s, rowY - 10 * s, sw - dot - 6 * s, 20 * s), Theme.CenterLeft);
+            using (var b = new SolidBrush(st.kind == 0 ? Theme.TextFaint : col))
+                g.DrawString(st.text, Theme.Font(12.5f * s), b, new RectangleF(sx + dot + 6 * s, rowY - 10 * s, sw - dot - 6 * s, 20 * s), Theme.CenterLeft);
         }
 
         // These are set during paint, so every Invalidate keeps Save and the clear buttons in step
@@ -260,8 +260,8 @@ sealed class SettingsForm : Form
         if (it.Hover > 0.01f)
             using (var p = Gfx.RoundRect(r, 9 * s)) using (var b = new SolidBrush(Theme.A(Theme.SurfaceHi, it.Hover)))
                 g.FillPath(b, p);
-        float a = 16 * s;
-        Icons.Draw(g, icon, new RectangleF(r.X + (r.Width - a) / 2, r.Y + (r.Height - a) / 2, a, a),
+        float iconSize = 16 * s;
+        Icons.Draw(g, icon, new RectangleF(r.X + (r.Width - iconSize) / 2, r.Y + (r.Height - iconSize) / 2, iconSize, iconSize),
             Theme.Lerp(Theme.TextFaint, Theme.Text, it.Hover), 1.75f);
     }
 
@@ -316,14 +316,14 @@ sealed class SettingsForm : Form
     static uint CurrentMods(Keys modifierFlags)
     {
         // A modifier counts as down if either the live state or the message flags report it.
-        bool D(Keys k) => (Control.ModifierKeys & k) != 0 || (modifierFlags & k) != 0;
+        bool IsDown(Keys k) => (Control.ModifierKeys & k) != 0 || (modifierFlags & k) != 0;
         uint m = 0;
         // Bits match the RegisterHotKey modifier flags: Alt 1, Ctrl 2, Shift 4, Win 8.
-        if (D(Keys.Control)) m |= 2;
-        if (D(Keys.Alt)) m |= 1;
-        if (D(Keys.Shift)) m |= 4;
+        if (IsDown(Keys.Control)) m |= HotkeySpec.MOD_CONTROL;
+        if (IsDown(Keys.Alt)) m |= HotkeySpec.MOD_ALT;
+        if (IsDown(Keys.Shift)) m |= HotkeySpec.MOD_SHIFT;
         // Left and right Windows keys. The high bit of GetKeyState means the key is down.
-        if ((Native.GetKeyState(0x5B) & 0x8000) != 0 || (Native.GetKeyState(0x5C) & 0x8000) != 0) m |= 8;
+        if ((Native.GetKeyState(0x5B) & 0x8000) != 0 || (Native.GetKeyState(0x5C) & 0x8000) != 0) m |= HotkeySpec.MOD_WIN;
         return m;
     }
 
@@ -339,7 +339,7 @@ sealed class SettingsForm : Form
         }
 
         // Leaves only the bare key code.
-        var key = keyData & ~Keys.Control & ~Keys.Alt & ~Keys.Shift & ~Keys.Modifiers;
+        var key = keyData & Keys.KeyCode;
         uint mods = CurrentMods(keyData & Keys.Modifiers);
 
         // A lone modifier does not finish the chord. It only refreshes the live chips.
@@ -412,19 +412,19 @@ sealed class SettingsForm : Form
     {
         for (int i = 0; i < Slots; i++)
         {
-            var s = _specs[i];
-            if (s is null) { _status[i] = (0, "Off"); continue; }
+            var spec = _specs[i];
+            if (spec is null) { _status[i] = (0, "Off"); continue; }
             // Only earlier slots are searched. The first holder of a chord stays ready and later
             // ones get the warning.
-            int dup = Array.FindIndex(_specs, 0, i, o => o == s);
+            int dup = Array.FindIndex(_specs, 0, i, o => o == spec);
             if (dup >= 0) { _status[i] = (2, "Same as the " + Labels[dup] + " shortcut"); continue; }
-            string? why = HotkeySpec.Problem(s);
+            string? why = HotkeySpec.Problem(spec);
             if (why is not null) { _status[i] = (3, why); continue; }
             // Availability is probed only for chords that are unique and pass Problem.
-            _status[i] = IsAvailable(s) ? (1, i switch
+            _status[i] = IsAvailable(spec) ? (1, i switch
             {
-                3 => "Ready – records an area as a GIF",
-                2 => "Ready – copies straight to the clipboard, no editor",
+                AppSettings.RecordSlot => "Ready – records an area as a GIF",
+                AppSettings.ClipboardSlot => "Ready – copies straight to the clipboard, no editor",
                 _ => "Ready",
             }) : (2, "In use by Windows or another app");
         }
