@@ -28,8 +28,7 @@ internal static class SelfTest
         // below.
         try
         {
-            var shot = Sample(1000, 620);
-            var ed = new EditorForm(shot) { AutoSaveOnClose = false };
+            var ed = new EditorForm(Sample(1000, 620)) { AutoSaveOnClose = false };
 
             void Shot(string name)
             {
@@ -102,11 +101,11 @@ internal static class SelfTest
                 {
                     sw.Restart();
                     Application.DoEvents();
-                    double n = sw.Elapsed.TotalMilliseconds;
+                    double doEventsMs = sw.Elapsed.TotalMilliseconds;
                     sw.Restart();
                     Thread.Sleep(25);
-                    double s = sw.Elapsed.TotalMilliseconds;
-                    durations.Add($"{n:0}/{s:0}");
+                    double sleepMs = sw.Elapsed.TotalMilliseconds;
+                    durations.Add($"{doEventsMs:0}/{sleepMs:0}");
                 }
                 log.AppendLine("pump doEvents/sleep ms: " + string.Join(" ", durations));
                 // Compared with the state logged right after showing the toast, this shows whether
@@ -273,9 +272,9 @@ internal static class SelfTest
                 var aged = AppSettings.Load();
                 // The file has two entries, and Load is expected to extend it to four. The missing
                 // slots 2 and 3 get their defaults, while the explicit null in slot 1 is kept.
-                Check(aged.Hotkeys.Length == 4
-                      && aged.Hotkeys[2] == new HotkeySpec(HotkeySpec.MOD_SHIFT, Keys.PrintScreen)
-                      && aged.Hotkeys[3] == new HotkeySpec(HotkeySpec.MOD_CONTROL | HotkeySpec.MOD_SHIFT, Keys.PrintScreen)
+                Check(aged.Hotkeys.Length == AppSettings.Slots
+                      && aged.Hotkeys[AppSettings.ClipboardSlot] == new HotkeySpec(HotkeySpec.MOD_SHIFT, Keys.PrintScreen)
+                      && aged.Hotkeys[AppSettings.RecordSlot] == new HotkeySpec(HotkeySpec.MOD_CONTROL | HotkeySpec.MOD_SHIFT, Keys.PrintScreen)
                       && aged.Hotkeys[1] == null,
                     "older 2-shortcut settings gain Shift+PrtScn and Ctrl+Shift+PrtScn ("
                     + string.Join(", ", aged.Hotkeys.Select(h => h?.ToString() ?? "off")) + ")");
@@ -283,7 +282,7 @@ internal static class SelfTest
                 File.WriteAllText(AppSettings.PathOverride, "{\"Hotkeys\":[{\"Mods\":0,\"Key\":\"PrintScreen\"},null,null]}");
                 // Here slot 2 is present as null, so it must stay null; only missing slots receive
                 // defaults. Slot 3 is still missing and is not checked.
-                Check(AppSettings.Load().Hotkeys[2] == null, "clipboard shortcut turned off stays off");
+                Check(AppSettings.Load().Hotkeys[AppSettings.ClipboardSlot] == null, "clipboard shortcut turned off stays off");
                 AppSettings.PathOverride = null;
 
                 Check(HotkeySpec.Problem(new HotkeySpec(HotkeySpec.MOD_SHIFT, Keys.PrintScreen)) == null, "Shift+PrtScn allowed");
@@ -301,10 +300,10 @@ internal static class SelfTest
                         sf2.Show();
                         Pump(8);
                         // F9 belongs to slot 0, which the message names as Capture.
-                        sf2.TestRecord(2, 0, Keys.F9);
-                        if (dark) Check(sf2.TestStatus(2).Contains("Same as the Capture"), "clipboard slot duplicate of Capture detected");
-                        sf2.TestRecord(2, HotkeySpec.MOD_CONTROL | HotkeySpec.MOD_ALT, Keys.F12);
-                        log.AppendLine($"[{(dark ? "dark" : "light")}] clipboard slot: {sf2.TestStatus(2)} ; save={sf2.TestSaveEnabled}");
+                        sf2.TestRecord(AppSettings.ClipboardSlot, 0, Keys.F9);
+                        if (dark) Check(sf2.TestStatus(AppSettings.ClipboardSlot).Contains("Same as the Capture"), "clipboard slot duplicate of Capture detected");
+                        sf2.TestRecord(AppSettings.ClipboardSlot, HotkeySpec.MOD_CONTROL | HotkeySpec.MOD_ALT, Keys.F12);
+                        log.AppendLine($"[{(dark ? "dark" : "light")}] clipboard slot: {sf2.TestStatus(AppSettings.ClipboardSlot)} ; save={sf2.TestSaveEnabled}");
                         Pump(8);
                         ShotOf(sf2, dark ? "settings3-dark.png" : "settings3-light.png");
                         sf2.Close();
@@ -408,7 +407,7 @@ internal static class SelfTest
                             // equality.
                             err /= got.Length * 3.0;
                             log.AppendLine($"noisy GIF: {new FileInfo(noisyPath).Length / 1024} KB, mean channel error {err:0.0}");
-                            Check(((Image)f).Width == 600 && got.SequenceEqual(expect),
+                            Check(f.Width == 600 && got.SequenceEqual(expect),
                                 $"noisy 600×400 frame (many LZW resets) decodes pixel-exact (mean error {err:0.00})");
                         }
                         foreach (var b in orig) b.Dispose();
@@ -433,7 +432,7 @@ internal static class SelfTest
 
                             var b = (int[])a.Clone();
                             for (int i = 0; i < b.Length; i += 3)
-                                b[i] = unchecked((int)0xff000000) | (int)((i * 2654435761L > 0) ? (i * 0x9E3779B1u >> 8 & 0xffffff) : 0);
+                                b[i] = unchecked((int)0xff000000) | (int)(i * 0x9E3779B1u >> 8 & 0xffffff);
                             gif.AddFrame(b, 100);
                             gif.AddFrame(a, 100); // and one where most of it is already in the palette
                             gif.Finish();
@@ -516,8 +515,8 @@ internal static class SelfTest
                     RecordingSession.ExcludeFromCapture(excluded.Handle);
                     Pump(6);
 
-                    string out1 = Path.Combine(dir, "recording-test.gif");
-                    var recorder = new ScreenRecorder(target.Bounds, out1);
+                    string gifPath = Path.Combine(dir, "recording-test.gif");
+                    var recorder = new ScreenRecorder(target.Bounds, gifPath);
                     recorder.Start();
                     var sw = Stopwatch.StartNew();
                     // About 2 s of repaints at roughly 30 ms each, which gives the recorder a
@@ -535,11 +534,11 @@ internal static class SelfTest
                     excluded.Close();
                     target.Close();
 
-                    log.AppendLine($"recorder: {recorder.FramesCaptured} frames captured at {recorder.Fps} fps, {(File.Exists(out1) ? new FileInfo(out1).Length / 1024 : 0)} KB, error: {recorder.Error?.Message ?? "none"}");
-                    Check(recorder.Error == null && File.Exists(out1), "recorder wrote a GIF without errors");
+                    log.AppendLine($"recorder: {recorder.FramesCaptured} frames captured at {recorder.Fps} fps, {(File.Exists(gifPath) ? new FileInfo(gifPath).Length / 1024 : 0)} KB, error: {recorder.Error?.Message ?? "none"}");
+                    Check(recorder.Error == null && File.Exists(gifPath), "recorder wrote a GIF without errors");
                     // With no file, the check above has logged the failure and the later steps still run.
-                    if (File.Exists(out1))
-                    using (var img = Image.FromFile(out1))
+                    if (File.Exists(gifPath))
+                    using (var img = Image.FromFile(gifPath))
                     {
                         var dim = new FrameDimension(img.FrameDimensionsList[0]);
                         int n = img.GetFrameCount(dim);
