@@ -47,25 +47,25 @@ internal static class Demo
         g.Clear(Color.FromArgb(246, 247, 250));
         using var hb = new SolidBrush(Color.FromArgb(28, 37, 65));
         g.FillRectangle(hb, 0, 0, w, 60);
-        using var f28 = new Font("Segoe UI", 16f, FontStyle.Bold, GraphicsUnit.Pixel);
-        using var f20 = new Font("Segoe UI", 14f, FontStyle.Regular, GraphicsUnit.Pixel);
-        g.DrawString("Quarterly Report", f28, Brushes.White, 24f, 18f);
+        using var titleFont = new Font("Segoe UI", 16f, FontStyle.Bold, GraphicsUnit.Pixel);
+        using var textFont = new Font("Segoe UI", 14f, FontStyle.Regular, GraphicsUnit.Pixel);
+        g.DrawString("Quarterly Report", titleFont, Brushes.White, 24f, 18f);
         // revenue card and account number (points match what the markup demo circles)
         g.FillRectangle(Brushes.White, 40, 130, 430, 100);
-        g.DrawString("Revenue  $1,284,000", f28, Brushes.Black, 60f, 150f);
-        g.DrawString("Up 12% vs. last quarter", f20, Brushes.DimGray, 60f, 185f);
+        g.DrawString("Revenue  $1,284,000", titleFont, Brushes.Black, 60f, 150f);
+        g.DrawString("Up 12% vs. last quarter", textFont, Brushes.DimGray, 60f, 185f);
         // The text sits at 610,135, inside the Blur drag from 604,128 to 830,160.
-        g.DrawString("Account #  0042-7781-3359", f20, Brushes.Black, 610f, 135f);
+        g.DrawString("Account #  0042-7781-3359", textFont, Brushes.Black, 610f, 135f);
         // export button
         using (var bp = new SolidBrush(Color.FromArgb(0, 120, 215)))
         using (var gp = Gfx.RoundRect(new RectangleF(840, 200, 120, 36), 6f))
             g.FillPath(bp, gp);
-        g.DrawString("Export", f28, Brushes.White, 870f, 207f);
+        g.DrawString("Export", titleFont, Brushes.White, 870f, 207f);
         // table rows
         for (int i = 0; i < 6; i++)
         {
             g.FillRectangle(i % 2 == 0 ? Brushes.White : Brushes.WhiteSmoke, 40, 300 + i * 34, 920, 34);
-            g.DrawString($"Row {i + 1}    Region {(char)('A' + i)}    {(i + 3) * 1170:N0}", f20, Brushes.Black, 52f, 308 + i * 34);
+            g.DrawString($"Row {i + 1}    Region {(char)('A' + i)}    {(i + 3) * 1170:N0}", textFont, Brushes.Black, 52f, 308 + i * 34);
         }
         return b;
     }
@@ -183,7 +183,7 @@ internal static class Demo
             // 960×600 is exactly half of the 1920×1200 frame.
             using var clip = new Clip(path, 960, 600);
 
-            void Ck(PointF cursor, bool down = false, int delay = FrameMs, bool overlayOn = true)
+            void AddFrame(PointF cursor, bool down = false, int delay = FrameMs, bool overlayOn = true)
             {
                 using var g = Graphics.FromImage(frame);
                 if (overlayOn)
@@ -207,24 +207,24 @@ internal static class Demo
             var p = new PointF(1500, 980);
             // With the overlay off, the frame is the bare desktop with the arrow pointer and no
             // session rendering.
-            Ck(p, false, 900, false);                      // the real desktop, breathing room
-            Ck(p, false, 500);
+            AddFrame(p, false, 900, false);                // the real desktop, breathing room
+            AddFrame(p, false, 500);
             // cursor walks to the Notes caption — the overlay comes up, dims, windows highlight
-            foreach (var q in Ease(p, new PointF(1650, 520), 10)) Ck(q);
-            Ck(new PointF(1650, 520), false, 700);         // highlight Notes
+            foreach (var q in Ease(p, new PointF(1650, 520), 10)) AddFrame(q);
+            AddFrame(new PointF(1650, 520), false, 700);   // highlight Notes
             // move to the report and highlight it
-            foreach (var q in Ease(new PointF(1650, 520), new PointF(900, 700), 12)) Ck(q);
-            Ck(new PointF(900, 700), false, 700);          // highlight the report
+            foreach (var q in Ease(new PointF(1650, 520), new PointF(900, 700), 12)) AddFrame(q);
+            AddFrame(new PointF(900, 700), false, 700);    // highlight the report
             // cursor to the report's top-left, press, drag to its bottom-right
             var a = new PointF(300, 300);
-            foreach (var q in Ease(new PointF(900, 700), a, 10)) Ck(q);
-            // The press is sent before the first down frame. The following Ck calls only move the
-            // pointer, so the drag never releases and the clip ends mid-selection.
+            foreach (var q in Ease(new PointF(900, 700), a, 10)) AddFrame(q);
+            // The press is sent before the first down frame. The following AddFrame calls only move
+            // the pointer, so the drag never releases and the clip ends mid-selection.
             session.PointerDown(Point.Round(a), MouseButtons.Left);
-            Ck(a, true, 250);
+            AddFrame(a, true, 250);
             var b = new PointF(1180, 620);
-            foreach (var q in Ease(a, b, 22)) Ck(q, true);
-            Ck(b, true, 1600);                             // hold on the magnifier
+            foreach (var q in Ease(a, b, 22)) AddFrame(q, true);
+            AddFrame(b, true, 1600);                       // hold on the magnifier
             return $"capture demo: {clip.Frames} frames, {960}×{600}";
         }
         finally
@@ -258,7 +258,7 @@ internal static class Demo
             var cursor = new PointF(area.X + area.Width * 0.75f, area.Y + area.Height * 0.80f);
             bool cross = false;
 
-            void Ck(bool down = false, int delay = FrameMs)
+            void AddFrame(bool down = false, int delay = FrameMs)
             {
                 // The repaint goes through the message loop; pump it here (while the cursor is
                 // still parked at its SOURCE position) so we capture the new frame — then the
@@ -283,24 +283,24 @@ internal static class Demo
             {
                 // cursor is updated on every step, so the next MoveTo starts from wherever this
                 // one stopped.
-                foreach (var q in Ease(cursor, target, frames)) { cursor = q; Ck(down); }
+                foreach (var q in Ease(cursor, target, frames)) { cursor = q; AddFrame(down); }
             }
-            PointF Scr(float x, float y) { var p = ed.TestImageToScreen(new PointF(x, y)); return new PointF(p.X, p.Y); }
+            PointF ToScreen(float x, float y) => ed.TestImageToScreen(new PointF(x, y));
 
             // open up on the report, cursor hanging loose at the bottom-right
-            Ck(delay: 900);
+            AddFrame(delay: 900);
             // --- Box: around the Revenue card -------------------------------------
-            Rectangle Tc(Tool t) => ed.TestToolScreenRect(t);
-            static PointF Ct(Rectangle r) => new(r.X + r.Width / 2f, r.Y + r.Height / 2f);
-            void Pick(Tool t) { cross = false; MoveTo(Ct(Tc(t)), 9); ed.SetTool(t); Ck(down: true, delay: 180); }
+            Rectangle ToolRect(Tool t) => ed.TestToolScreenRect(t);
+            static PointF Center(Rectangle r) => new(r.X + r.Width / 2f, r.Y + r.Height / 2f);
+            void Pick(Tool t) { cross = false; MoveTo(Center(ToolRect(t)), 9); ed.SetTool(t); AddFrame(down: true, delay: 180); }
             void Drag(PointF a, PointF b, int frames)
             {
                 cross = true;
-                MoveTo(Scr(a.X, a.Y), 8);
+                MoveTo(ToScreen(a.X, a.Y), 8);
                 // The editor takes image coordinates here, while the drawn cursor uses screen
-                // coordinates from Scr.
+                // coordinates from ToScreen.
                 ed.PointerDown(a, MouseButtons.Left);      // == a real mouse-down on the canvas
-                Ck(true);
+                AddFrame(true);
                 for (int i = 1; i <= frames; i++)
                 {
                     float t = i / (float)frames;
@@ -308,19 +308,19 @@ internal static class Demo
                     ed.PointerMove(im);
                     // The cursor follows the image point linearly during a drag, not eased, so it
                     // stays on the shape's moving corner.
-                    cursor = Scr(im.X, im.Y);
-                    Ck(true);
+                    cursor = ToScreen(im.X, im.Y);
+                    AddFrame(true);
                 }
                 ed.PointerUp(b);
                 ed.TestDeselect();                         // Esc / click empty: back to the Select arrow
-                Ck(delay: 260);
+                AddFrame(delay: 260);
             }
             Pick(Tool.Box);
             Drag(new PointF(40, 128), new PointF(472, 232), 14);           // the Revenue card
             // --- Step: no drag — click-and-drop at the card's left ----------------
             Pick(Tool.Step);
             void Drop(PointF imgP)
-            { cross = true; MoveTo(Scr(imgP.X, imgP.Y), 8); ed.PointerDown(imgP, MouseButtons.Left); ed.PointerUp(imgP); Ck(down: true, delay: 240); }
+            { cross = true; MoveTo(ToScreen(imgP.X, imgP.Y), 8); ed.PointerDown(imgP, MouseButtons.Left); ed.PointerUp(imgP); AddFrame(down: true, delay: 240); }
             Drop(new PointF(32, 128));
             Drop(new PointF(32, 300));
             // --- Highlight: drag a QUICK sweep across the first table row ---------
@@ -336,25 +336,25 @@ internal static class Demo
             Pick(Tool.Text);
             cross = false;
             const string Typed = "Click Export first";
-            MoveTo(Scr(520, 410), 8);
+            MoveTo(ToScreen(520, 410), 8);
             ed.BeginTextEdit(null, new PointF(520, 410));
-            Ck(down: true, delay: 200);
+            AddFrame(down: true, delay: 200);
             for (int i = 1; i <= Typed.Length; i++)
             {
                 // The text grows one character per frame. "Click Export first" is 18 characters,
                 // so it takes 18 frames.
                 ed.SetEditingText(Typed[..i]);
-                Ck(false, FrameMs);
+                AddFrame(false, FrameMs);
             }
             ed.CommitText();
             ed.TestDeselect();                             // ends in the Select tool
-            Ck(delay: 300);                                // the text sits on the report
+            AddFrame(delay: 300);                          // the text sits on the report
             // --- the Copy button and the Copied flash -------------------------------
-            MoveTo(Ct(ed.TestCopyScreenRect), 12);
+            MoveTo(Center(ed.TestCopyScreenRect), 12);
             ed.TestToast("Copied to clipboard — paste it anywhere");
             // Pumping before the grab lets the toast paint before the closing frame is captured.
             Pump(260);                                     // the real flash has time to show
-            Ck(down: true, delay: 2200);                   // end on the toast, lingering
+            AddFrame(down: true, delay: 2200);             // end on the toast, lingering
             return $"markup demo: {clip.Frames} frames, {gw}×{gh}";
         }
         finally
@@ -400,11 +400,11 @@ internal static class Demo
                 // SourceCopy writes the scaled pixels straight in instead of blending them over
                 // the new, transparent bitmap.
                 g.CompositingMode = CompositingMode.SourceCopy;
-                using var _wrap = new ImageAttributes();
+                using var wrap = new ImageAttributes();
                 // Flip-tiling the source stops bicubic sampling from pulling in transparent pixels
                 // past the bitmap edge, which would darken the border of each downscaled frame.
-                _wrap.SetWrapMode(WrapMode.TileFlipXY);
-                g.DrawImage(full, new Rectangle(0, 0, _w, _h), 0, 0, full.Width, full.Height, GraphicsUnit.Pixel, _wrap);
+                wrap.SetWrapMode(WrapMode.TileFlipXY);
+                g.DrawImage(full, new Rectangle(0, 0, _w, _h), 0, 0, full.Width, full.Height, GraphicsUnit.Pixel, wrap);
             }
             var data = small.LockBits(new Rectangle(0, 0, _w, _h), ImageLockMode.ReadOnly, PixelFormat.Format32bppPArgb);
             var px = new int[_w * _h];
