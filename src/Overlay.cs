@@ -270,8 +270,8 @@ sealed class CaptureSession : IDisposable
                 // Alpha rises from the outermost ring (22) to the innermost (120).
                 int a = i == 3 ? 22 : i == 2 ? 55 : 120;
                 using var pen = new Pen(Color.FromArgb(a, Theme.OverlayAccent), 2.2f * s);
-                var e = RectangleF.Inflate(rr, i * 1.8f * s, i * 1.8f * s);
-                g.DrawRectangle(pen, e.X, e.Y, e.Width, e.Height);
+                var ring = RectangleF.Inflate(rr, i * 1.8f * s, i * 1.8f * s);
+                g.DrawRectangle(pen, ring.X, ring.Y, ring.Width, ring.Height);
             }
             // crisp white border + rounded corner ticks
             using (var pen = new Pen(Color.FromArgb(235, 255, 255, 255), 1.25f * s))
@@ -295,20 +295,20 @@ sealed class CaptureSession : IDisposable
 
         // crosshair + magnifier always show while the mouse is on this screen
         if (!sb.Contains(Cursor)) return;
-        var rel2 = new Point(Cursor.X - sb.X, Cursor.Y - sb.Y);
+        var cursorLocal = new Point(Cursor.X - sb.X, Cursor.Y - sb.Y);
 
         using (var dash = new Pen(Color.FromArgb(70, 255, 255, 255), 1f))
         {
             g.SmoothingMode = SmoothingMode.None;
-            g.DrawLine(dash, 0, rel2.Y, sb.Width, rel2.Y);
-            g.DrawLine(dash, rel2.X, 0, rel2.X, sb.Height);
+            g.DrawLine(dash, 0, cursorLocal.Y, sb.Width, cursorLocal.Y);
+            g.DrawLine(dash, cursorLocal.X, 0, cursorLocal.X, sb.Height);
             g.SmoothingMode = SmoothingMode.AntiAlias;
         }
 
         // The hint disappears as soon as the left button is pressed.
-        if (!Dragging && !_down) DrawHint(g, sb, rel2, s, Mode);
+        if (!Dragging && !_down) DrawHint(g, sb, cursorLocal, s, Mode);
 
-        DrawMagnifier(g, sb, rel2, s);
+        DrawMagnifier(g, sb, cursorLocal, s);
     }
 
     /// <summary>The "hold to select" guide shown while nothing is being dragged.</summary>
@@ -320,10 +320,10 @@ sealed class CaptureSession : IDisposable
         // tokens: text (dim or bright) or keycap (boxed)
         var tokens = (mode switch
         {
-            CaptureMode.Clipboard => new (string t, bool strong, bool key)[] { ("Copy to clipboard", true, false), ("   ·   ", false, false) },
-            CaptureMode.Record => new (string t, bool strong, bool key)[] { ("Record", true, false), ("   ·   ", false, false) },
-            _ => Array.Empty<(string t, bool strong, bool key)>(),
-        }).Concat(new (string t, bool strong, bool key)[]
+            CaptureMode.Clipboard => new (string text, bool strong, bool key)[] { ("Copy to clipboard", true, false), ("   ·   ", false, false) },
+            CaptureMode.Record => new (string text, bool strong, bool key)[] { ("Record", true, false), ("   ·   ", false, false) },
+            _ => Array.Empty<(string text, bool strong, bool key)>(),
+        }).Concat(new (string text, bool strong, bool key)[]
         {
             ("Drag", true, false), (" to select an area", false, false), ("   ·   ", false, false),
             ("Click", true, false), (" a window", false, false), ("   ·   ", false, false),
@@ -333,7 +333,7 @@ sealed class CaptureSession : IDisposable
         float textW = 0;
         // This measuring pass must add widths the same way the drawing loop advances x, or the bar
         // will not fit its tokens.
-        foreach (var t in tokens) textW += t.key ? Theme.Keycap(g, t.t, 0, 0, s, true) : Theme.TextWidth(g, t.t, t.strong ? bold : lite);
+        foreach (var t in tokens) textW += t.key ? Theme.Keycap(g, t.text, 0, 0, s, true) : Theme.TextWidth(g, t.text, t.strong ? bold : lite);
         float h = 40 * s, padX = 18 * s;
         // When the pointer is within 140*s of the top, the hint moves to the bottom so it does not
         // sit under the cursor.
@@ -352,12 +352,12 @@ sealed class CaptureSession : IDisposable
         using var dim = new SolidBrush(Theme.TooltipDim);
         foreach (var t in tokens)
         {
-            if (t.key) x += Theme.Keycap(g, t.t, x, cy, s, false);
+            if (t.key) x += Theme.Keycap(g, t.text, x, cy, s, false);
             else
             {
                 var f = t.strong ? bold : lite;
-                float w = Theme.TextWidth(g, t.t, f);
-                g.DrawString(t.t, f, t.strong ? bright : dim, new RectangleF(x, bar.Y, w + 2, h), Theme.CenterLeft);
+                float w = Theme.TextWidth(g, t.text, f);
+                g.DrawString(t.text, f, t.strong ? bright : dim, new RectangleF(x, bar.Y, w + 2, h), Theme.CenterLeft);
                 x += w;
             }
         }
@@ -417,18 +417,18 @@ sealed class CaptureSession : IDisposable
         var fBold = Theme.Font(12 * s, true);
         var fLite = Theme.Font(12 * s, false);
         float sw = 12 * s, gap = 8 * s, padX = 12 * s;
-        float textW = sw + gap + Theme.TextWidth(g, hex, fBold) + 10 * s + Theme.TextWidth(g, coords, fLite) + padX * 2;
+        float pillW = sw + gap + Theme.TextWidth(g, hex, fBold) + 10 * s + Theme.TextWidth(g, coords, fLite) + padX * 2;
         float h = 26 * s;
-        var pill = new RectangleF(loupe.X + size / 2 - textW / 2, loupe.Bottom + 10 * s, textW, h);
+        var pill = new RectangleF(loupe.X + size / 2 - pillW / 2, loupe.Bottom + 10 * s, pillW, h);
 
         Theme.Shadow(g, pill, h / 2, 8 * s, 120);
         using (var path = Gfx.RoundRect(pill, h / 2))
         using (var bg = new SolidBrush(Color.FromArgb(240, Theme.Tooltip))) g.FillPath(bg, path);
 
         float x = pill.X + padX;
-        float cy2 = pill.Y + h / 2;
-        using (var sw2 = new SolidBrush(col)) g.FillEllipse(sw2, x, cy2 - sw / 2, sw, sw);
-        using (var edge = new Pen(Color.FromArgb(120, 255, 255, 255), 1f)) g.DrawEllipse(edge, x, cy2 - sw / 2, sw, sw);
+        float cy = pill.Y + h / 2;
+        using (var swatchBrush = new SolidBrush(col)) g.FillEllipse(swatchBrush, x, cy - sw / 2, sw, sw);
+        using (var edge = new Pen(Color.FromArgb(120, 255, 255, 255), 1f)) g.DrawEllipse(edge, x, cy - sw / 2, sw, sw);
         x += sw + gap;
         using (var b1 = new SolidBrush(Theme.TooltipText))
         using (var b2 = new SolidBrush(Theme.TooltipDim))
