@@ -143,12 +143,12 @@ internal sealed class InstallerForm : Form
 
         // Captured before the background task starts. The toggle stays clickable while Working,
         // and later flips must not change the running install.
-        bool start = _startAtLogin;
+        bool startAtLogin = _startAtLogin;
         try
         {
             if (_mode == Mode.Install)
             {
-                await Task.Run(() => Installer.Install(start));
+                await Task.Run(() => Installer.Install(startAtLogin));
                 // Runs only after Install succeeds. A launch failure is caught like an install
                 // failure and returns the form to Ready.
                 Installer.LaunchInstalled();
@@ -203,8 +203,8 @@ internal sealed class InstallerForm : Form
     /// </summary>
     private string? SecondaryText => _state switch
     {
-        State.Working => null!,
-        State.Done => null!,
+        State.Working => null,
+        State.Done => null,
         _ => _mode == Mode.Install ? "Run without installing" : "Cancel"
     };
 
@@ -346,8 +346,8 @@ internal sealed class InstallerForm : Form
         }
 
         // icon + label
-        float iso = 20 * s;
-        Icons.Draw(g, Ico.Timer, new RectangleF(r.X + 18 * s, r.Y + (r.Height - iso) / 2, iso, iso), Theme.TextDim, 1.75f);
+        float iconSize = 20 * s;
+        Icons.Draw(g, Ico.Timer, new RectangleF(r.X + 18 * s, r.Y + (r.Height - iconSize) / 2, iconSize, iconSize), Theme.TextDim, 1.75f);
         using (var b = new SolidBrush(Theme.Text))
             g.DrawString("Start SnapMark when I sign in", Theme.Font(14 * s, true), b,
                 new RectangleF(r.X + 50 * s, r.Y, r.Width - 130 * s, r.Height), Theme.CenterLeft);
@@ -411,14 +411,14 @@ internal sealed class InstallerForm : Form
         if (_state == State.Working)
         {
             float textW = Theme.TextWidth(g, text, f);
-            float iso = 18 * s;
+            float spinnerSize = 18 * s;
             // Centres spinner, 10*s gap and text as one group.
-            float x = r.X + (r.Width - textW - iso - 10 * s) / 2;
+            float x = r.X + (r.Width - textW - spinnerSize - 10 * s) / 2;
             using var pen = new Pen(Color.White, 2.4f * s) { StartCap = LineCap.Round, EndCap = LineCap.Round };
             // A 270-degree arc whose start angle advances with each tick.
-            g.DrawArc(pen, x, r.Y + (r.Height - iso) / 2, iso, iso, _spinAngle, 270f);
+            g.DrawArc(pen, x, r.Y + (r.Height - spinnerSize) / 2, spinnerSize, spinnerSize, _spinAngle, 270f);
             g.DrawString(text, f, Brushes.White,
-                new RectangleF(x + iso + 10 * s, r.Y, textW + 4 * s, r.Height), Theme.CenterLeft);
+                new RectangleF(x + spinnerSize + 10 * s, r.Y, textW + 4 * s, r.Height), Theme.CenterLeft);
         }
         else
         {
