@@ -225,19 +225,19 @@ internal sealed class EditorForm : Form
 
     private void BuildHeader()
     {
-        _newItem = H(Ico.Camera, "New", "New capture  (Ctrl+N)", () => Program.Tray?.Capture());
-        _undoItem = H(Ico.Undo, null, "Undo  (Ctrl+Z)", Undo);
-        _redoItem = H(Ico.Redo, null, "Redo  (Ctrl+Y)", Redo);
-        _dragItem = H(Ico.Drag, "Drag", "Drag this into an email, chat or folder to attach the image", null);
+        _newItem = HeaderButton(Ico.Camera, "New", "New capture  (Ctrl+N)", () => Program.Tray?.Capture());
+        _undoItem = HeaderButton(Ico.Undo, null, "Undo  (Ctrl+Z)", Undo);
+        _redoItem = HeaderButton(Ico.Redo, null, "Redo  (Ctrl+Y)", Redo);
+        _dragItem = HeaderButton(Ico.Drag, "Drag", "Drag this into an email, chat or folder to attach the image", null);
         _dragItem.Down = e =>
         {
             // DoDragDrop blocks until the drop ends and takes the button release, so the header's
             // pressed state is cleared by hand.
             if (e.Button == MouseButtons.Left) { DragOut(); _header.ResetPress(); }
         };
-        _saveItem = H(Ico.Save, "Save", "Save a PNG to " + CapturesFolder + "  (Ctrl+S)", QuickSave);
-        _saveAsItem = H(Ico.ChevronDown, null, "Save as…  (Ctrl+Shift+S)", SaveAs);
-        _copyItem = H(Ico.Copy, "Copy", "Copy to clipboard, then paste anywhere  (Ctrl+C)\nCtrl+Shift+C copies and closes", () => CopyToClipboard(), primary: true);
+        _saveItem = HeaderButton(Ico.Save, "Save", "Save a PNG to " + CapturesFolder + "  (Ctrl+S)", QuickSave);
+        _saveAsItem = HeaderButton(Ico.ChevronDown, null, "Save as…  (Ctrl+Shift+S)", SaveAs);
+        _copyItem = HeaderButton(Ico.Copy, "Copy", "Copy to clipboard, then paste anywhere  (Ctrl+C)\nCtrl+Shift+C copies and closes", () => CopyToClipboard(), primary: true);
     }
 
     private void BuildWorkspace()
@@ -252,9 +252,8 @@ internal sealed class EditorForm : Form
 
         foreach (var (c, name) in Palette)
         {
-            Color col = c;
-            var item = new UiItem { Tip = name, Click = () => SetColor(col) };
-            item.Paint = (g, i) => PaintSwatch(g, i, col);
+            var item = new UiItem { Tip = name, Click = () => SetColor(c) };
+            item.Paint = (g, i) => PaintSwatch(g, i, c);
             _swatches.Add((item, c));
             _view.Items.Add(item);
         }
@@ -264,14 +263,13 @@ internal sealed class EditorForm : Form
 
         foreach (var (w, name) in Sizes)
         {
-            float ww = w;
-            var item = new UiItem { Tip = name, Click = () => SetWidth(ww) };
-            item.Paint = (g, i) => PaintSize(g, i, ww);
+            var item = new UiItem { Tip = name, Click = () => SetWidth(w) };
+            item.Paint = (g, i) => PaintSize(g, i, w);
             _sizeItems.Add((item, w));
             _view.Items.Add(item);
         }
 
-        UiItem Z(Ico? icon, string tip, Action click)
+        UiItem ZoomItem(Ico? icon, string tip, Action click)
         {
             var item = new UiItem { Tip = tip, Click = click };
             item.Paint = (g, i) => PaintZoomItem(g, i, icon);
@@ -279,17 +277,17 @@ internal sealed class EditorForm : Form
             _view.Items.Add(item);
             return item;
         }
-        Z(Ico.Minus, "Zoom out  (Ctrl+−)", () => ZoomBy(1 / 1.25f));
-        _zoomLabel = Z(null, "Actual size  (Ctrl+1)", () => { _fitMode = false; SetZoom(1, null); });
-        Z(Ico.Plus, "Zoom in  (Ctrl++)", () => ZoomBy(1.25f));
-        Z(Ico.Fit, "Zoom to fit  (Ctrl+0)", Fit);
+        ZoomItem(Ico.Minus, "Zoom out  (Ctrl+−)", () => ZoomBy(1 / 1.25f));
+        _zoomLabel = ZoomItem(null, "Actual size  (Ctrl+1)", () => { _fitMode = false; SetZoom(1, null); });
+        ZoomItem(Ico.Plus, "Zoom in  (Ctrl++)", () => ZoomBy(1.25f));
+        ZoomItem(Ico.Fit, "Zoom to fit  (Ctrl+0)", Fit);
 
         _view.ShowTip = _ => { };   // the workspace tips are painted by hand
         _view.HideTip = () => { };
     }
 
     /// Creates a header button and adds it to the header bar.
-    private UiItem H(Ico icon, string? text, string tip, Action? click, bool primary = false)
+    private UiItem HeaderButton(Ico icon, string? text, string tip, Action? click, bool primary = false)
     {
         var item = new UiItem { Tip = tip, Click = click };
         item.Paint = (g, i) => PaintHeaderButton(g, i, icon, text, primary);
@@ -314,22 +312,22 @@ internal sealed class EditorForm : Form
             x -= gapAfter;
         }
         // Buttons are placed right to left. Each gap is left on the button's left side.
-        Place(_copyItem, W("Copy") + 6 * s, 10 * s);
+        Place(_copyItem, HeaderButtonWidth("Copy") + 6 * s, 10 * s);
         Place(_saveAsItem, 26 * s, 1 * s);
-        Place(_saveItem, W("Save") - 4 * s, 4 * s);
-        Place(_dragItem, W("Drag"), 12 * s);
+        Place(_saveItem, HeaderButtonWidth("Save") - 4 * s, 4 * s);
+        Place(_dragItem, HeaderButtonWidth("Drag"), 12 * s);
         _headerDividers.Add(x + 6 * s);
         x -= 6 * s;
         Place(_redoItem, 36 * s, 2 * s);
         Place(_undoItem, 36 * s, 12 * s);
         _headerDividers.Add(x + 6 * s);
         x -= 6 * s;
-        Place(_newItem, W("New"), 0);
+        Place(_newItem, HeaderButtonWidth("New"), 0);
         _headerButtonsLeft = x;
     }
 
     /// How wide a header button is for its label.
-    private float W(string? text, bool icon = true)
+    private float HeaderButtonWidth(string? text, bool icon = true)
     {
         float s = S;
         if (text == null) return 36 * s;
@@ -419,8 +417,8 @@ internal sealed class EditorForm : Form
 
         float ix = r.X + 13 * s;
         Icons.Draw(g, icon, new RectangleF(ix, r.Y + (r.Height - glyph) / 2, glyph, glyph), color, primary ? 2f : 1.75f);
-        using var brush2 = new SolidBrush(color);
-        g.DrawString(text, Theme.Font(13 * s, bold: true), brush2, new RectangleF(ix + glyph + 8 * s, r.Y, r.Width, r.Height), Theme.CenterLeft);
+        using var textBrush = new SolidBrush(color);
+        g.DrawString(text, Theme.Font(13 * s, bold: true), textBrush, new RectangleF(ix + glyph + 8 * s, r.Y, r.Width, r.Height), Theme.CenterLeft);
     }
 
     private void LayoutWorkspace()
@@ -454,21 +452,21 @@ internal sealed class EditorForm : Form
         float sw = 24 * s, swGap = 7 * s, swPad = 14 * s, rowH = 48 * s;
         float barW = swPad * 2 + (Palette.Length + 1) * sw + Palette.Length * swGap
                                 + 21 * s + Sizes.Length * 32 * s + (Sizes.Length - 1) * 2 * s;
-        float zBtn = 32 * s, zGap = 5 * s, zW = 40 * s, zLabel = 56 * s;
-        float zH = zGap * 2 + zBtn * 3 + zLabel;
+        float zBtn = 32 * s, zGap = 5 * s, zH = 40 * s, zLabel = 56 * s;
+        float zW = zGap * 2 + zBtn * 3 + zLabel;
         float barY = vh - 18 * s - rowH;
         float barX = vw / 2 - barW / 2;
-        float zX = vw - 18 * s - zH;
-        float zY = barY + (rowH - zW) / 2;
+        float zX = vw - 18 * s - zW;
+        float zY = barY + (rowH - zH) / 2;
         if (barX + barW + 14 * s > zX)       // the bar gives way to the zoom stack;
             barX = zX - 14 * s - barW;       // if that pushes it into the rail, the
         if (barX < _railRect.Right + 14 * s) // zoom stack moves up above the bar
         {
             barX = Math.Max(_railRect.Right + 14 * s, vw / 2 - barW / 2);
-            zY = barY - zW - 12 * s;
+            zY = barY - zH - 12 * s;
         }
         _barRect = new RectangleF(barX, barY, barW, rowH);
-        _zoomRect = new RectangleF(zX, zY, zH, zW);
+        _zoomRect = new RectangleF(zX, zY, zW, zH);
 
         float ix = barX + swPad;
         foreach (var (it, _) in _swatches)
@@ -490,7 +488,7 @@ internal sealed class EditorForm : Form
         for (int i = 0; i < _zoomItems.Count; i++)
         {
             float bw = ReferenceEquals(_zoomItems[i], _zoomLabel) ? zLabel : zBtn;
-            _zoomItems[i].Bounds = new RectangleF(zc, zY + (zW - zBtn) / 2, bw, zBtn);
+            _zoomItems[i].Bounds = new RectangleF(zc, zY + (zH - zBtn) / 2, bw, zBtn);
             zc += bw;
         }
 
@@ -726,11 +724,11 @@ internal sealed class EditorForm : Form
         EnsureShadowLayer();
         // The shadow layer is drawn around the image as four strips and never into the image's own
         // rectangle. The image's own rectangle is drawn over right after.
-        int imin = (int)_shadowMargin;
-        var shadowDest = new Rectangle((int)_origin.X - imin, (int)_origin.Y - imin,
+        int margin = (int)_shadowMargin;
+        var shadowDest = new Rectangle((int)_origin.X - margin, (int)_origin.Y - margin,
                                        _shadowLayer!.Width, _shadowLayer.Height);
         var shadowHole = new Rectangle((int)_origin.X, (int)_origin.Y,
-                                       _shadowLayer.Width - imin * 2, _shadowLayer.Height - imin * 2);
+                                       _shadowLayer.Width - margin * 2, _shadowLayer.Height - margin * 2);
         foreach (var piece in new[]
         {
             Rectangle.FromLTRB(shadowDest.Left, shadowDest.Top, shadowDest.Right, shadowHole.Top),
@@ -1043,8 +1041,8 @@ internal sealed class EditorForm : Form
             if (tipItem.TipKey != null)
                 Theme.Keycap(g, tipItem.TipKey, r.X + 12 * s + labelW + 8 * s, cy, s);
             if (tipItem.TipDetail != null)
-                using (var brush2 = new SolidBrush(Theme.TooltipDim))
-                    g.DrawString(tipItem.TipDetail, detailFont, brush2, new RectangleF(r.X + 12 * s, r.Y + 26 * s, detailW + 4 * s, 20 * s), Theme.CenterLeft);
+                using (var detailBrush = new SolidBrush(Theme.TooltipDim))
+                    g.DrawString(tipItem.TipDetail, detailFont, detailBrush, new RectangleF(r.X + 12 * s, r.Y + 26 * s, detailW + 4 * s, 20 * s), Theme.CenterLeft);
         }
 
         if (_toastText.Length > 0)
@@ -1069,8 +1067,8 @@ internal sealed class EditorForm : Form
             using (var badge = new SolidBrush(Theme.A(_toastIcon == Ico.Check ? Theme.Good : Theme.OverlayAccent, alpha)))
                 g.FillEllipse(badge, RectangleF.Inflate(gr, 1 * s, 1 * s));
             Icons.Draw(g, _toastIcon, RectangleF.Inflate(gr, -3 * s, -3 * s), Theme.A(Color.White, alpha), 3f);
-            using var brush2 = new SolidBrush(Theme.A(Theme.TooltipText, alpha));
-            g.DrawString(_toastText, font, brush2,
+            using var textBrush = new SolidBrush(Theme.A(Theme.TooltipText, alpha));
+            g.DrawString(_toastText, font, textBrush,
                          new RectangleF(gr.Right + 10 * s, r.Y, textW + 6 * s, h), Theme.CenterLeft);
         }
     }
@@ -1464,9 +1462,8 @@ internal sealed class EditorForm : Form
                 else if (_draft is PenAnnot pen)
                 {
                     // Skip sub-pixel jitter; one point every 1/zoom px is plenty.
-                    var pts = pen.Points;
                     // At zoom 0.25, points closer than 4 image pixels are dropped.
-                    if (Annot.Dist(pts[^1], p) >= 1f / _zoom) pen.Points.Add(p);
+                    if (Annot.Dist(pen.Points[^1], p) >= 1f / _zoom) pen.Points.Add(p);
                 }
                 break;
             case DragMode.Move:
@@ -1758,9 +1755,8 @@ internal sealed class EditorForm : Form
             _header.Invalidate();
             if (!quiet)
             {
-                string saved = path;
                 Toast("Saved " + Path.GetFileName(path) + " · click to show", Ico.Check,
-                      () => Process.Start("explorer.exe", $"/select,\"{saved}\""));
+                      () => Process.Start("explorer.exe", $"/select,\"{path}\""));
             }
             return true;
         }
