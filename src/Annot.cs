@@ -49,7 +49,7 @@ namespace SnapMark
         public PointF A, B;
         public bool Arrow;
 
-        public override void Draw(Graphics g, Bitmap a)
+        public override void Draw(Graphics g, Bitmap baseImage)
         {
             Paint(g, ShadowColor, ShadowOffset);
             Paint(g, Color, 0f);
@@ -254,7 +254,7 @@ namespace SnapMark
     {
         public List<PointF> Points = new List<PointF>();
 
-        public override void Draw(Graphics g, Bitmap a)
+        public override void Draw(Graphics g, Bitmap baseImage)
         {
             Paint(g, ShadowColor, ShadowOffset);
             Paint(g, Color, 0f);
@@ -334,7 +334,7 @@ namespace SnapMark
             return path;
         }
 
-        public override void Draw(Graphics g, Bitmap a)
+        public override void Draw(Graphics g, Bitmap baseImage)
         {
             if (string.IsNullOrEmpty(Text)) return;
             using var path = BuildPath();
@@ -381,11 +381,11 @@ namespace SnapMark
         /// </summary>
         public float Radius => 10f + Width * 2.5f;
 
-        public override void Draw(Graphics g, Bitmap a)
+        public override void Draw(Graphics g, Bitmap baseImage)
         {
             float r = Radius;
             using (var sh = new SolidBrush(ShadowColor))
-                g.FillEllipse(sh, C.X - r + 2, C.Y - r + 2, r * 2, r * 2);
+                g.FillEllipse(sh, C.X - r + ShadowOffset, C.Y - r + ShadowOffset, r * 2, r * 2);
             using (var br = new SolidBrush(Color))
                 g.FillEllipse(br, C.X - r, C.Y - r, r * 2, r * 2);
             using (var ring = new Pen(Color.White, Math.Max(2f, r / 8)))
