@@ -430,12 +430,12 @@ sealed class CaptureSession : IDisposable
         using (var swatchBrush = new SolidBrush(col)) g.FillEllipse(swatchBrush, x, cy - sw / 2, sw, sw);
         using (var edge = new Pen(Color.FromArgb(120, 255, 255, 255), 1f)) g.DrawEllipse(edge, x, cy - sw / 2, sw, sw);
         x += sw + gap;
-        using (var b1 = new SolidBrush(Theme.TooltipText))
-        using (var b2 = new SolidBrush(Theme.TooltipDim))
+        using (var bright = new SolidBrush(Theme.TooltipText))
+        using (var dim = new SolidBrush(Theme.TooltipDim))
         {
-            g.DrawString(hex, fBold, b1, new RectangleF(x, pill.Y, 200 * s, h), Theme.CenterLeft);
+            g.DrawString(hex, fBold, bright, new RectangleF(x, pill.Y, 200 * s, h), Theme.CenterLeft);
             x += Theme.TextWidth(g, hex, fBold) + 10 * s;
-            g.DrawString(coords, fLite, b2, new RectangleF(x, pill.Y, 200 * s, h), Theme.CenterLeft);
+            g.DrawString(coords, fLite, dim, new RectangleF(x, pill.Y, 200 * s, h), Theme.CenterLeft);
         }
     }
 }
